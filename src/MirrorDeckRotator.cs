@@ -95,6 +95,16 @@ using NinjaTrader.NinjaScript;
 namespace NinjaTrader.NinjaScript.Indicators
 {
     /// <summary>
+    /// How long the followers chosen for a turn stay in play; RotCore reads it through RotRules.Mode.
+    /// </summary>
+    public enum MdrRotationMode { EveryTrade, EveryDay, UntilLimit }
+
+    /// <summary>
+    /// Where CreatePanel puts the panel; UnderChartTrader falls back to TopLeft without a Chart Trader.
+    /// </summary>
+    public enum MdrPanelLocation { TopLeft, TopRight, BottomLeft, BottomRight, UnderChartTrader }
+
+    /// <summary>
     /// One instance per chart: the account event threads, the rule timer and the UI thread all
     /// reach this state, so followers, masterPos, ignoredSign, instruments, recentIssues and rot
     /// are changed under sync, while followerArray, copyEnabled and licensed are read without it.
