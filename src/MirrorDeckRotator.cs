@@ -2845,6 +2845,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // in line; clear it before refusing the next order, or that account is
                 // stuck until someone presses SYNC. Any other problem still stops here.
                 if (f.Issue == "disconnected" && InLineElsewhereLocked(f, key)) f.Issue = null;
+                if (!string.IsNullOrEmpty(f.Issue)) continue;
 
                 // How far the follower must move, e.g. target +3 and holding -2 gives +5.
                 int qty = target - current;
