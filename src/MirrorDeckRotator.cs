@@ -263,20 +263,20 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // With Start 50,000, DayStart 51,200 and value 50,900: total is +900 and today is
                 // -300.
                 double total = value - a.Start, today = value - a.DayStart;
-                AcctState ns = a.State;
+                AcctState newState = a.State;
                 string why = a.Reason;
                 // Checked in this order: target, max loss, daily profit, daily loss. The daily
                 // checks only apply to Ready accounts, so a DayDone account can still move on to
                 // Passed or Stopped. With ProfitTarget 3,000 and Start 50,000, a value of 53,100
                 // gives Passed with "target reached".
-                if (r.ProfitTarget > 0 && total >= r.ProfitTarget) { ns = AcctState.Passed; why = "target reached"; }
-                else if (r.MaxLoss > 0 && total <= -r.MaxLoss) { ns = AcctState.Stopped; why = "max loss reached"; }
-                else if (a.State == AcctState.Ready && r.DailyProfit > 0 && today >= r.DailyProfit) { ns = AcctState.DayDone; why = "daily profit stop"; }
-                else if (a.State == AcctState.Ready && r.DailyLoss > 0 && today <= -r.DailyLoss) { ns = AcctState.DayDone; why = "daily loss stop"; }
+                if (r.ProfitTarget > 0 && total >= r.ProfitTarget) { newState = AcctState.Passed; why = "target reached"; }
+                else if (r.MaxLoss > 0 && total <= -r.MaxLoss) { newState = AcctState.Stopped; why = "max loss reached"; }
+                else if (a.State == AcctState.Ready && r.DailyProfit > 0 && today >= r.DailyProfit) { newState = AcctState.DayDone; why = "daily profit stop"; }
+                else if (a.State == AcctState.Ready && r.DailyLoss > 0 && today <= -r.DailyLoss) { newState = AcctState.DayDone; why = "daily loss stop"; }
                 // Reports true only on the change of state, so the caller logs and flattens once,
                 // not on every tick while the account stays past its limit.
-                if (ns == a.State) return false;
-                a.State = ns;
+                if (newState == a.State) return false;
+                a.State = newState;
                 a.Reason = why;
                 // An account in the current turn is marked to be closed out.
                 if (r.FlattenOnLimit && a.InTurn) a.ForcedOut = true;
@@ -1081,8 +1081,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             public int Have(string key)
             {
                 int v; Filled.TryGetValue(key, out v);
-                foreach (var kv in Pending.Values)
-                    if (kv.Instrument == key) v += kv.SignedQty - kv.FilledSigned;
+                foreach (var po in Pending.Values)
+                    if (po.Instrument == key) v += po.SignedQty - po.FilledSigned;
                 return v;
             }
         }
@@ -1904,7 +1904,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Account master;
                 // The array is read once so the loops below see one follower list, even if
                 // InitializeAccounts swaps it meanwhile.
-                FollowerState[] flw = followerArray;
+                FollowerState[] snapshot = followerArray;
                 // Connection states are refreshed first so disconnection labels and blocking below
                 // are current.
                 RefreshConnectionStates();
@@ -1925,24 +1925,24 @@ namespace NinjaTrader.NinjaScript.Indicators
                     rows.Add(mrow);
                 }
 
-                foreach (var fw in flw)
-                    rows.Add(BuildRow(fw.Acc, false));
+                foreach (var f in snapshot)
+                    rows.Add(BuildRow(f.Acc, false));
 
                 lock (sync)
                 {
                     // Same rules and trading day as the rule timer, so the labels match what the
                     // next pick would do.
-                    var rr = Rules(); DateTime day = RotCore.TradingDay(DateTime.Now, NewDayStartsAt); bool live = MasterInTradeLocked();
+                    var rules = Rules(); DateTime day = RotCore.TradingDay(DateTime.Now, NewDayStartsAt); bool live = MasterInTradeLocked();
                     // Blocked flags are set before Preview so the NEXT label matches what
                     // StartTurn would choose.
                     MarkBlockedLocked();
-                    var preview = rot.Preview(day, rr);
+                    var preview = rot.Preview(day, rules);
                     int offset = master != null ? 1 : 0;
                     // Follower i in the array is rot.Accounts[i] and rows[i + offset], because
                     // InitializeAccounts adds to both lists together.
-                    for (int i = 0; i < flw.Length && i + offset < rows.Count; i++)
+                    for (int i = 0; i < snapshot.Length && i + offset < rows.Count; i++)
                     {
-                        var f = flw[i]; var ra = f.R; var row = rows[i + offset];
+                        var f = snapshot[i]; var ra = f.R; var row = rows[i + offset];
                         row.Warn = !string.IsNullOrEmpty(f.Issue) || f.Disconnected;
                         // IN TRADE needs copying on, the master in a trade, and the account in the
                         // turn and not forced out.
@@ -1963,7 +1963,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         else if (ra.State == AcctState.Passed) { row.Turn = "passed"; row.TurnBrush = GreenBrush; }
                         else if (ra.State == AcctState.Stopped) { row.Turn = "stopped (loss)"; row.TurnBrush = RedBrush; }
                         else if (ra.State == AcctState.DayDone) { row.Turn = ra.Reason; row.TurnBrush = TextDim; }
-                        else if (!rot.Eligible(ra, rr)) { row.Turn = "trade limit"; row.TurnBrush = TextDim; }
+                        else if (!rot.Eligible(ra, rules)) { row.Turn = "trade limit"; row.TurnBrush = TextDim; }
                         else if (!live && preview.Contains(i)) { row.Turn = "NEXT"; row.TurnBrush = GoldBrush; }
                         else { row.Turn = "waiting"; row.TurnBrush = TextDim; }
                     }
@@ -2166,8 +2166,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         void ApplyPanelMode()
         {
             if (panelRoot == null) return;
-            bool h = PanelHidden;
-            Visibility vis = h ? Visibility.Collapsed : Visibility.Visible;
+            bool hidden = PanelHidden;
+            Visibility vis = hidden ? Visibility.Collapsed : Visibility.Visible;
             if (titleText != null) titleText.Visibility = vis;
             if (statusText != null) statusText.Visibility = vis;
             if (syncButton != null) syncButton.Visibility = vis;
@@ -2182,15 +2182,15 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 // The status column goes from star to Auto so the compact header shrinks around
                 // the remaining buttons.
-                headerGrid.ColumnDefinitions[1].Width = h ? GridLength.Auto : new GridLength(1, GridUnitType.Star);
-                headerGrid.Margin = h ? new Thickness(0) : new Thickness(0, 0, 0, 6);
+                headerGrid.ColumnDefinitions[1].Width = hidden ? GridLength.Auto : new GridLength(1, GridUnitType.Star);
+                headerGrid.Margin = hidden ? new Thickness(0) : new Thickness(0, 0, 0, 6);
             }
             if (hideButton != null)
             {
-                hideButton.Content = h ? "▼" : "▲";
-                hideButton.ToolTip = h ? "Show the panel" : "Hide the panel (only the copy button stays, and copying keeps working)";
+                hideButton.Content = hidden ? "▼" : "▲";
+                hideButton.ToolTip = hidden ? "Show the panel" : "Hide the panel (only the copy button stays, and copying keeps working)";
             }
-            panelRoot.Padding = h ? new Thickness(4) : new Thickness(8);
+            panelRoot.Padding = hidden ? new Thickness(4) : new Thickness(8);
         }
 
         /// <summary>
@@ -2277,10 +2277,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                             lock (sync) { exists = ReferenceEquals(acc, masterAccount) || followers.Any(x => ReferenceEquals(x.Acc, acc)); }
                             if (exists) continue;
 
-                            var fs = new FollowerState { Acc = acc };
+                            var follower = new FollowerState { Acc = acc };
                             // The list, its array copy and the rotation record are extended
                             // together, keeping the same index in all three.
-                            lock (sync) { followers.Add(fs); followerArray = followers.ToArray(); rot.Accounts.Add(fs.R); }
+                            lock (sync) { followers.Add(follower); followerArray = followers.ToArray(); rot.Accounts.Add(follower.R); }
                             acc.ExecutionUpdate += OnFollowerExecution;
                             acc.OrderUpdate += OnFollowerOrderUpdate;
                             LogMessage("Follower " + (i + 1) + " connected: " + acc.Name, false);
@@ -2298,10 +2298,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             var snapshot = followerArray;
             // The master event was only hooked when the instance was not a duplicate.
             if (master != null && !duplicateBlocked) master.ExecutionUpdate -= OnMasterExecution;
-            foreach (var fw in snapshot)
+            foreach (var f in snapshot)
             {
-                fw.Acc.ExecutionUpdate -= OnFollowerExecution;
-                fw.Acc.OrderUpdate -= OnFollowerOrderUpdate;
+                f.Acc.ExecutionUpdate -= OnFollowerExecution;
+                f.Acc.OrderUpdate -= OnFollowerOrderUpdate;
             }
             lock (guardLock)
             {
@@ -2454,7 +2454,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 lock (sync)
                 {
                     PrunePendingLocked();
-                    var rr = Rules(); DateTime day = RotCore.TradingDay(DateTime.Now, NewDayStartsAt);
+                    var rules = Rules(); DateTime day = RotCore.TradingDay(DateTime.Now, NewDayStartsAt);
                     bool closeouts = false;
                     for (int i = 0; i < snapshot.Length; i++)
                     {
@@ -2463,7 +2463,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         bool needsDay = double.IsNaN(ra.Start) || double.IsNaN(ra.DayStart) || ra.Day != day;
                         // True only for the tick in which the account crosses a limit, so it is
                         // logged once.
-                        if (rot.Evaluate(ra, values[i], day, rr))
+                        if (rot.Evaluate(ra, values[i], day, rules))
                         {
                             closeouts = true;
                             LogMessage(snapshot[i].Acc.Name + " leaves the rotation: " + ra.Reason + (ra.ForcedOut ? " (closing its position)" : ""), true);
