@@ -1565,15 +1565,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var title = new TextBlock
+            titleText = new TextBlock
             {
                 Text = "MIRROR DECK ROTATOR 1.1", Foreground = GoldBrush,
                 FontWeight = FontWeights.Bold, FontSize = fs + 1,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(2, 0, 10, 0)
             };
-            Grid.SetColumn(title, 0);
-            header.Children.Add(title);
-            titleText = title;
+            Grid.SetColumn(titleText, 0);
+            header.Children.Add(titleText);
 
             statusText = new TextBlock
             {
