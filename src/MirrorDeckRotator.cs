@@ -2606,7 +2606,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                             // The saved pointer is wrapped into the current follower count: 7
                             // saved with 5 followers gives 2.
                             rot.Pointer = followers.Count > 0 ? Math.Abs(int.Parse(p[1])) % followers.Count : 0;
-                            // A negative tick value throws and goes to the catch below.
+                            // A negative or out-of-range tick value throws and goes to the catch below.
                             rot.TurnDay = new DateTime(long.Parse(p[2]));
                         }
                         else if (p[0] == "A" && p.Length >= 9)
